@@ -353,7 +353,7 @@ namespace MboxExport
                     IPMClassType type = pst_obj.m_objIPMClassType;
                     switch (type)
                     {
-                        case IPMClassType.StickyNote:
+                        case IPMClassType.Note:
                             {
                                 checkIfMinimumSpaceAvailableAtDestination(strRootFolder, ((TORTEZA.SysMessagingItems.Mail)p_objItems.objGenericMsgItem).Size);
                                 //Needs to convert to native format.

@@ -1,10 +1,4 @@
-using TORTEZA.Writer.Logger;
-using TORTEZA.Writer.SysMessagingItems;
 using TORTEZA.Writer.SysWriterCommon;
-
-using TORTEZA.Writer.Parameters;
-using TORTEZA.Writer.OutItems;
-using TORTEZA.Writer.MessagingHelper;
 
 namespace TORTEZA.MboxWriter
 {
