@@ -174,11 +174,10 @@ namespace MboxExport
                     strMboxPath = string.Empty;
                     // Thunderbird layout: the mbox file has no extension and sits in the parent of
                     // the folder directory. "D:\Out\Inbox\Sub" with name "Sub" gives
-                    // "D:\Out\Inbox\Sub" as a file beside its siblings. A path with no backslash
-                    // makes Substring throw, which is caught below.
+                    // "D:\Out\Inbox\Sub" as a file beside its siblings.
                     if (this.UseMboxWriterForThunderbird)
                     {
-                        strDestinationFolder=strDestinationFolder.Substring(0, strDestinationFolder.LastIndexOf("\\"));
+                        strDestinationFolder=strDestinationFolder.Substring(0, strDestinationFolder.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }));
 
                         strMboxPath = strDestinationFolder.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName;//Dir Structure
                     }
@@ -327,7 +326,7 @@ namespace MboxExport
                     destMboxFullPath = string.Empty;
                     if (this.UseMboxWriterForThunderbird)
                     {
-                        strFolder = strFolder.Substring(0, strFolder.LastIndexOf("\\"));
+                        strFolder = strFolder.Substring(0, strFolder.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }));
                         destMboxFullPath = strFolder.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName;//Dir Structure
                     }
                     else
@@ -853,6 +852,8 @@ namespace MboxExport
                     strSenderEmail = "";
                 else if (!p_SenderEmailAddress.Contains("@"))
                     strSenderEmail = "";
+                else
+                    strSenderEmail = p_SenderEmailAddress;
                 return strSenderEmail;
             }
             catch (Exception ex)
@@ -917,15 +918,12 @@ namespace MboxExport
                 {
                     try
                     {
-                        // Takes the text from fIndex+5 up to, not including, the next double
-                        // quote. If "cid:" starts at index 10 and the quote is at 30, cidValue
-                        // covers indices 15 through 29. With no quote after it, the negative
-                        // length throws, and that match is logged and skipped.
+                        // Takes the whole reference, from "cid:" up to, not including, the next
+                        // double quote. With no quote after it, the negative length throws, and
+                        // that match is logged and skipped.
                         int fIndex = item.Index;
                         int sIndex = f_Body.IndexOf("\"", fIndex + 5);
-                        int lIndex = sIndex - 2;
-                        int AttachmentFrLength = lIndex - (fIndex + 4);
-                        string cidValue = f_Body.Substring(fIndex + 5, AttachmentFrLength + 1);
+                        string cidValue = f_Body.Substring(fIndex, sIndex - fIndex);
                         // A reference is rewritten only when its value contains the attachment's
                         // file name. Other cid references are left as they are.
                         if (cidValue.Contains(p_Attachmnt.FileName))
