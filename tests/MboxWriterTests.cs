@@ -70,6 +70,22 @@ namespace MboxWriter.Tests
 			Assert.Contains("\r\nSubject: Hello\r\n", strMbox);
 			Assert.Contains("filename=notes.txt", strMbox);
 			Assert.Equal(new[] { "success Hello id-Hello" }, m_objEvents);
+			Assert.False(Directory.Exists(Path.Combine(m_strRoot, "TempAttachments")));
+		}
+
+		[Fact]
+		public void ItemGoesToItsOwnFolderAfterAnotherFolderIsAdded()
+		{
+			IWriter objWriter = CreateWriter();
+			Folder objInbox = CreateFolder("\\Inbox", "Inbox");
+			Assert.True(objWriter.AddFolder(objInbox));
+			Assert.True(objWriter.AddFolder(CreateFolder("\\Sent", "Sent")));
+
+			Assert.True(objWriter.AddItem(objInbox, new CreateParams { objGenericMsgItem = CreateMail("Hello") }));
+			objWriter.Release();
+
+			Assert.Contains("Subject: Hello", Read("Inbox", "Inbox.mbox"));
+			Assert.Equal("", Read("Sent", "Sent.mbox"));
 		}
 
 		[Fact]

@@ -71,6 +71,8 @@ namespace MboxExport
         {
             try
             {
+                // A stream still open on another folder's file is closed before it is replaced.
+                SaveMBox();
                 // Overwrite truncates through FileMode.Create, and Merge appends.
                 if (m_WriterMode == Mode.Overwrite)
                     fileStream = new FileStream(p_FilePath, System.IO.FileMode.Create);
@@ -92,8 +94,8 @@ namespace MboxExport
                     // Read immediately after the native call, before any other call can replace
                     // the thread's last error.
                     int lastErr = Marshal.GetLastWin32Error();
-                    // An invalid handle is only logged. fileStream and binaryWriter keep their
-                    // previous values, so later writes fail inside their own catch blocks.
+                    // An invalid handle is only logged. fileStream stays closed and binaryWriter keeps
+                    // its previous value, so later writes fail inside their own catch blocks.
                     if (_file.IsInvalid)
                     {
                         objLog.LogError(Path.GetTempPath(), "MboxWriter.cs - createMboxFile(string p_FilePath)", "Need to check scenario.");
@@ -447,13 +449,18 @@ namespace MboxExport
         }
 
         /// <summary>
-        /// Reuses an open stream or writer. Otherwise it opens the file for append whatever the
-        /// writer mode.
+        /// Reuses a stream or writer open on this file, and closes one open on another file.
+        /// Otherwise it opens the file for append whatever the writer mode.
         /// </summary>
         private void createMboxFile(string p_FilePath, bool p_AlreadyExistFlag)
         {
             try
             {
+                if (fileStream != null && fileStream.Name != Path.GetFullPath(p_FilePath))
+                {
+                    SaveMBox();
+                    binaryWriter = null;
+                }
                 if (fileStream == null)
                     fileStream = new FileStream(p_FilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write);
                 if (binaryWriter == null)
@@ -812,6 +819,15 @@ namespace MboxExport
                             objLog.LogError(Path.GetTempPath(), "MboxWriter.cs - addEMLFromMIME", ex.Message);
                             objLog.LogError(Path.GetTempPath(), "MboxWriter.cs - addEMLFromMIME()", ex.Message);
                         }
+                    }
+                    // The parts have taken the files' bytes, so the temp attachment directory is
+                    // removed as on the EML path. A failure here is swallowed.
+                    try
+                    {
+                        Directory.Delete(strRootFolder + Path.DirectorySeparatorChar + "TempAttachments", true);
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
                 // Sets the body only after every inline image has rewritten its cid reference in
