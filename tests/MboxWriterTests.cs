@@ -171,6 +171,9 @@ namespace MboxWriter.Tests
 
 			Assert.Contains("Subject: Empty", Read("Empty", "MBOX_04(3nsD20sl.mbox"));
 			Assert.Contains("Subject: Long", Read("Long", new string('x', 20) + "~.mbox"));
+
+			Export(objWriter, CreateFolder("\\" + new string('d', 250), "Deep"), CreateMail("Deep"));
+			Assert.Contains("Subject: Deep", Read("Deep", "Deep.mbox"));
 		}
 
 		[Fact]

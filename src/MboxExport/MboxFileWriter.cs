@@ -304,7 +304,7 @@ namespace MboxExport
                     {
                         if (!string.IsNullOrEmpty(p_objFolder.m_strFolderName))
                         {
-                            p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, 20);
+                            p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, Math.Min(20, p_objFolder.m_strFolderName.Length));
                             strFolder = strRootFolder + "\\" + p_objFolder.m_strFolderName;
                         }
                         else
