@@ -137,7 +137,7 @@ namespace MboxWriter.Tests
 		}
 
 		[Fact]
-		public void MergeAppendsToAnExistingMbox()
+		public void MergeAppendsToAnExistingMboxAndOverwriteReplacesIt()
 		{
 			string strOld = "From old@example.com Mon Mar 4 08:00:00 2024\r\nSubject: Old\r\n\r\nold\n\n";
 			Directory.CreateDirectory(Path.Combine(m_strRoot, "Inbox"));
@@ -148,6 +148,12 @@ namespace MboxWriter.Tests
 			string strMbox = Read("Inbox", "Inbox.mbox");
 			Assert.StartsWith(strOld + "From alice@example.com", strMbox);
 			Assert.Contains("Subject: New", strMbox);
+
+			Export(CreateWriter(Mode.Overwrite), CreateFolder("\\Inbox", "Inbox"), CreateMail("Again"));
+
+			strMbox = Read("Inbox", "Inbox.mbox");
+			Assert.StartsWith("From alice@example.com", strMbox);
+			Assert.Single(Regex.Matches(strMbox, "^From ", RegexOptions.Multiline));
 		}
 
 		[Fact]

@@ -187,8 +187,9 @@ namespace MboxExport
                         strMboxPath = strDestinationFolder.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";//File Structure
 
                     // An existing file goes through the append overload, which reuses an open
-                    // stream. A new file goes through the mode-dependent overload.
-                    if (!File.Exists(strMboxPath))
+                    // stream, unless Overwrite replaces it. A new file goes through the
+                    // mode-dependent overload.
+                    if (!File.Exists(strMboxPath) || m_WriterMode == Mode.Overwrite)
                         createMboxFile(strMboxPath);
                     else
                         createMboxFile(strMboxPath, true);
@@ -398,7 +399,7 @@ namespace MboxExport
             {
                 // The stream is closed after every item, so the next item for the same folder
                 // finds the file present and reopens it through the append overload. Overwrite
-                // therefore truncates a file only when it is first created.
+                // therefore truncates a file only in AddFolder or when it is first created.
                 if (binaryWriter != null)
                 {
                     binaryWriter.Flush();
