@@ -206,7 +206,7 @@ namespace MboxWriter.Tests
 		}
 
 		[Fact]
-		public void UnreadableEmlIsLogged()
+		public void UnreadableEmlIsLoggedAsAFailure()
 		{
 			string strLog = Path.Combine(Path.GetTempPath(), "MboxWriterErrors.log");
 			long lLength = File.Exists(strLog) ? new FileInfo(strLog).Length : 0;
@@ -216,6 +216,7 @@ namespace MboxWriter.Tests
 			Export(CreateWriter(), CreateFolder("\\Inbox", "Inbox"), objMail);
 
 			Assert.Contains("addEMLFromPath", File.ReadAllText(strLog).Substring((int)lLength));
+			Assert.Equal(new[] { "failure Missing" }, m_objEvents);
 		}
 	}
 }

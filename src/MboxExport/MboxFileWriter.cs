@@ -475,8 +475,8 @@ namespace MboxExport
 
 
         /// <summary>
-        /// Returns false only when GetMime fails and the raw copy completes. Every other path
-        /// returns true, even after logged errors.
+        /// Returns false when the EML cannot be loaded, and when GetMime fails and the raw copy
+        /// completes. Every other path returns true, even after logged errors.
         /// </summary>
         public bool addEMLFromPath(string sEMLPath, TORTEZA.SysMessagingItems.Mail p_objMail)
         {
@@ -684,6 +684,7 @@ namespace MboxExport
             catch (Exception ex)
             {
                 objLog.LogError(Path.GetTempPath(), "MboxWriter.cs - addEMLFromPath", ex.Message);
+                return false;
             }
             finally
             {
