@@ -715,13 +715,14 @@ namespace MboxExport
         /// </summary>
         private void WriteBinary(string sEMLPath, StringBuilder sEML)
         {
+            System.IO.StreamReader file = null;
             try
             {
                 StringBuilder sb = new StringBuilder();
                 binaryWriter.Write(Encoding.UTF8.GetBytes(sEML.ToString()));
                 binaryWriter.Write(Encoding.UTF8.GetBytes("\r\n"));
                 string line;
-                System.IO.StreamReader file = new System.IO.StreamReader(sEMLPath);
+                file = new System.IO.StreamReader(sEMLPath);
                 while ((line = file.ReadLine()) != null)
                 {
                     binaryWriter.Write(Encoding.UTF8.GetBytes(line + "\r\n"));
@@ -737,6 +738,8 @@ namespace MboxExport
             }
             finally
             {
+                if (file != null)
+                    file.Dispose();
                 GC.Collect();
             }
         }
