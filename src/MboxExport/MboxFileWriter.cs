@@ -38,8 +38,8 @@ namespace MboxExport
         /// <summary>
         /// The constructor of the class,initializes an instance of this class
         /// </summary>
-        /// <param name="o"></param>
-        public MboxFileWriter(TORTEZA.Writer.SysWriterCommon.CreateWriterParams o)
+        /// <param name="p_objCreateParam"></param>
+        public MboxFileWriter(TORTEZA.Writer.SysWriterCommon.CreateWriterParams p_objCreateParam)
         {
             strRootFolder = string.Empty;
             maxSize = 0;
@@ -51,14 +51,13 @@ namespace MboxExport
             {
                 // The root is the parent of the given path, so "D:\Out\export.mbox" gives
                 // "D:\Out". On failure the root stays empty.
-                string tmp_DirectoryName = Path.GetDirectoryName(o.p_strPath);
-                strRootFolder = tmp_DirectoryName;
-                m_WriterMode = o.objMode;
-                maxSize = o.SizeLimit;
-                IsInHtml = o.IsHtml;
+                strRootFolder = Path.GetDirectoryName(p_objCreateParam.p_strPath);
+                m_WriterMode = p_objCreateParam.objMode;
+                maxSize = p_objCreateParam.SizeLimit;
+                IsInHtml = p_objCreateParam.IsHtml;
 
                 this.WriterID = Guid.NewGuid();
-                UseMboxWriterForThunderbird = o.UseMboxWriterForThunderbird;
+                UseMboxWriterForThunderbird = p_objCreateParam.UseMboxWriterForThunderbird;
             }
             catch (Exception ex)
             {
