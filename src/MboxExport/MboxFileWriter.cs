@@ -929,12 +929,12 @@ namespace MboxExport
             // must point to.
             string contentId = oEmail.AddRelatedFile(AttachPath);
             // Matches "cid:" case-sensitively.
-            Regex result2 = new Regex("cid:");
-            MatchCollection resultA = result2.Matches(f_Body);
+            Regex cidRegex = new Regex("cid:");
+            MatchCollection cidMatches = cidRegex.Matches(f_Body);
 
-            if (resultA.Count > 0)
+            if (cidMatches.Count > 0)
             {
-                foreach (Match item in resultA)
+                foreach (Match item in cidMatches)
                 {
                     try
                     {
@@ -948,9 +948,7 @@ namespace MboxExport
                         // file name. Other cid references are left as they are.
                         if (cidValue.Contains(p_Attachmnt.FileName))
                         {
-                            string replaceValue = f_Body.Replace(cidValue, "cid:" + contentId);
-                            f_Body = "";
-                            f_Body = replaceValue;
+                            f_Body = f_Body.Replace(cidValue, "cid:" + contentId);
                         }
                     }
                     catch (Exception ex)
