@@ -424,8 +424,7 @@ namespace MboxExport
         /// </summary>
         public static string RemoveInvalidChar(string strString)
         {
-            string invalidchar = "?:\t*\"|<>";
-            string k = "";
+            string strCleanPath = "";
             try
             {
                 string[] data = strString.Split(new char[] { '\\' });
@@ -437,7 +436,7 @@ namespace MboxExport
                         {
                             data[x] = data[x].Replace(c, '_');
                         }
-                        k = k + "\\" + data[x];
+                        strCleanPath = strCleanPath + "\\" + data[x];
                     }
                 }
             }
@@ -445,7 +444,7 @@ namespace MboxExport
             { 
             
             }
-            return k.TrimStart(new char[] { '\\' });
+            return strCleanPath.TrimStart(new char[] { '\\' });
         }
 
         /// <summary>
@@ -998,9 +997,9 @@ namespace MboxExport
         /// Replaces invalid file-name characters with '_' and caps the result at 240 characters.
         /// "a:b?.txt" gives "a_b_.txt". Null input throws to the caller.
         /// </summary>
-        private string ValidateName(string c)
+        private string ValidateName(string p_strName)
         {
-            string strValidate = c;
+            string strValidate = p_strName;
             foreach (char invalidch in Path.GetInvalidFileNameChars())
             {
                 strValidate = strValidate.Replace(invalidch, '_');
