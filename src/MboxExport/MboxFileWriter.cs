@@ -489,7 +489,7 @@ namespace MboxExport
 
             string imageFolder = currentAppData + "\\" + imagesTempFolder + "\\";
 
-            TORTEZA.MessagingHelper.MailManipulator objEWS = new TORTEZA.MessagingHelper.MailManipulator();
+            TORTEZA.MessagingHelper.MailManipulator objMailManipulator = new TORTEZA.MessagingHelper.MailManipulator();
             TORTEZA.SysMessagingItems.Mail objMessageItem = null;
             string filePath = null;
             string sTargetFilePath = null;
@@ -565,13 +565,12 @@ namespace MboxExport
                                 {
                                     if (attach.IsEmbeded && attach.EmbeddedMessage != null)
                                     {
-                                        objEWS = new TORTEZA.MessagingHelper.MailManipulator();
+                                        objMailManipulator = new TORTEZA.MessagingHelper.MailManipulator();
                                         objMessageItem = (TORTEZA.SysMessagingItems.Mail)attach.EmbeddedMessage;
                                         string strTempGuid = Guid.NewGuid().ToString();
                                         string currentAppDataPath = imageFolder;
                                         filePath = currentAppDataPath + "\\" + strTempGuid + ".eml";
-                                        objEWS.convertEmailItemToEml(ref objMessageItem, filePath, currentAppDataPath);
-                                        byte[] sData_eml = File.ReadAllBytes(filePath);
+                                        objMailManipulator.convertEmailItemToEml(ref objMessageItem, filePath, currentAppDataPath);
                                         attach.AsArray = File.ReadAllBytes(filePath);
                                         path1 = path1 + ".eml";
                                     }
@@ -696,9 +695,9 @@ namespace MboxExport
                     objMessageItem.Dispose();
                     objMessageItem = null;
                 }
-                if (objEWS != null)
+                if (objMailManipulator != null)
                 {
-                    objEWS = null;
+                    objMailManipulator = null;
                 }
                 strInput = null;
                 strMail = null;
@@ -711,13 +710,12 @@ namespace MboxExport
         /// Writes the separator line, then each EML line re-terminated with CRLF, then "\n\n".
         /// ReadLine strips CR and LF, so mixed line endings come out as CRLF.
         /// </summary>
-        private void WriteBinary(string sEMLPath, StringBuilder sEML)
+        private void WriteBinary(string sEMLPath, StringBuilder sFromLine)
         {
             System.IO.StreamReader file = null;
             try
             {
-                StringBuilder sb = new StringBuilder();
-                binaryWriter.Write(Encoding.UTF8.GetBytes(sEML.ToString()));
+                binaryWriter.Write(Encoding.UTF8.GetBytes(sFromLine.ToString()));
                 binaryWriter.Write(Encoding.UTF8.GetBytes("\r\n"));
                 string line;
                 file = new System.IO.StreamReader(sEMLPath);
