@@ -492,8 +492,6 @@ namespace MboxExport
             TORTEZA.MessagingHelper.MailManipulator objMailManipulator = new TORTEZA.MessagingHelper.MailManipulator();
             TORTEZA.SysMessagingItems.Mail objMessageItem = null;
             string filePath = null;
-            string sTargetFilePath = null;
-            string targetFileName = null;
             try
             {
                 email = new Chilkat.Email();
