@@ -19,9 +19,7 @@ namespace TORTEZA.MboxWriter
 			// Each call builds its own MboxFileWriter, so no writer state is shared between
 			// destinations. The creation parameters are passed through unchecked, so any
 			// validation happens in that constructor.
-			Writer.IWriter writer = new MboxExport.MboxFileWriter(p_objCreateParam);
-
-			return writer;
+			return new MboxExport.MboxFileWriter(p_objCreateParam);
 		}
 	}
 }
