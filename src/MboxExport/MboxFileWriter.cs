@@ -721,9 +721,6 @@ namespace MboxExport
                 {
                     binaryWriter.Write(Encoding.UTF8.GetBytes(line + "\r\n"));
                 }
-
-                file.Close();
-                file.Dispose();
                 binaryWriter.Write(Encoding.UTF8.GetBytes("\n\n"));
             }
             catch (Exception ex)
